@@ -101,6 +101,15 @@ namespace LauncherSolneRo
       return false;
     }
 
+    private static T? FindAncestor<T>(DependencyObject start) where T : DependencyObject
+    {
+      for (DependencyObject? cur = start; cur != null; cur = VisualTreeHelper.GetParent(cur))
+      {
+        if (cur is T match) return match;
+      }
+      return null;
+    }
+
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
       // Permitir que la ventana pinte antes de hacer trabajo pesado (evita sensación de "icono" / ventana muerta).
