@@ -232,6 +232,8 @@ namespace LauncherSolneRo
 
     private void RegisterButton_Click(object sender, RoutedEventArgs e)
     {
+      RegStatus.Text = "";
+      RegisterModal.Visibility = Visibility.Visible;
     }
 
     private void ForumButton_Click(object sender, RoutedEventArgs e)
