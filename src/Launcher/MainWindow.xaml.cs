@@ -153,6 +153,7 @@ namespace LauncherSolneRo
         Logger.Exception(ex, "Updater.CheckAndUpdateAsync");
         ApplyUpdateProgress(UpdateProgress.Failed(ex.Message));
         MessageBox.Show("No se pudo actualizar el launcher.\n" + ex.Message, "Error de actualización");
+        StartButton.IsEnabled = true;
       }
     }
 
@@ -568,7 +569,7 @@ namespace LauncherSolneRo
         try
         {
           var bytes = Convert.FromBase64String(s);
-          var decoded = Encoding.UTF8.GetString(bytes);
+          var decoded = new UTF8Encoding(false, true).GetString(bytes);
           if (!string.IsNullOrWhiteSpace(decoded)) return decoded.Trim();
         }
         catch { /* ignore */ }
