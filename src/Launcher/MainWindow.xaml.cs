@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Controls;
@@ -17,6 +18,7 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 
 namespace LauncherSolneRo
 {
@@ -113,7 +115,7 @@ namespace LauncherSolneRo
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
       // Permitir que la ventana pinte antes de hacer trabajo pesado (evita sensación de "icono" / ventana muerta).
-      await System.Threading.Tasks.Task.Yield();
+      await Task.Yield();
 
       try
       {
@@ -141,7 +143,7 @@ namespace LauncherSolneRo
       // Chequeo de actualización.
       try
       {
-        var progress = new System.Progress<UpdateProgress>(p => ApplyUpdateProgress(p));
+        var progress = new Progress<UpdateProgress>(p => ApplyUpdateProgress(p));
         await Updater.CheckAndUpdateAsync(_config, progress);
 
         ApplyUpdateProgress(UpdateProgress.Completed);
@@ -408,7 +410,7 @@ namespace LauncherSolneRo
             {
               RegStatus.Text = string.IsNullOrWhiteSpace(message) ? "Cuenta creada exitosamente." : message;
               RegStatus.Foreground = Brushes.Green;
-              await System.Threading.Tasks.Task.Delay(2000);
+              await Task.Delay(2000);
               RegisterModal.Visibility = Visibility.Collapsed;
             }
             else
@@ -424,7 +426,7 @@ namespace LauncherSolneRo
             {
               RegStatus.Text = "Cuenta creada exitosamente.";
               RegStatus.Foreground = Brushes.Green;
-              await System.Threading.Tasks.Task.Delay(2000);
+              await Task.Delay(2000);
               RegisterModal.Visibility = Visibility.Collapsed;
             }
             else
@@ -459,7 +461,7 @@ namespace LauncherSolneRo
       }
     }
 
-    private async System.Threading.Tasks.Task LoadNewsAsync()
+    private async Task LoadNewsAsync()
     {
       if (_config == null) return;
 
@@ -535,7 +537,7 @@ namespace LauncherSolneRo
       _statusTimer.Start();
     }
 
-    private async System.Threading.Tasks.Task UpdateStatusAsync()
+    private async Task UpdateStatusAsync()
     {
       if (_config == null) return;
 
@@ -544,14 +546,14 @@ namespace LauncherSolneRo
       StatusValue.Foreground = online ? Brushes.LimeGreen : Brushes.Red;
     }
 
-    private static async System.Threading.Tasks.Task<bool> CheckTcpAsync(string host, int port, int timeoutMs)
+    private static async Task<bool> CheckTcpAsync(string host, int port, int timeoutMs)
     {
       try
       {
         using var client = new TcpClient();
         var connectTask = client.ConnectAsync(host, port);
-        var timeoutTask = System.Threading.Tasks.Task.Delay(timeoutMs);
-        var completed = await System.Threading.Tasks.Task.WhenAny(connectTask, timeoutTask);
+        var timeoutTask = Task.Delay(timeoutMs);
+        var completed = await Task.WhenAny(connectTask, timeoutTask);
         if (completed == timeoutTask) return false;
         return client.Connected;
       }
@@ -615,7 +617,7 @@ namespace LauncherSolneRo
       return source;
     }
 
-    private async System.Threading.Tasks.Task LoadBannersAsync()
+    private async Task LoadBannersAsync()
     {
       if (_config == null) return;
 
@@ -711,7 +713,7 @@ namespace LauncherSolneRo
       _bannerTimer.Start();
     }
 
-    private async System.Threading.Tasks.Task ShowBannerAsync(int idx)
+    private async Task ShowBannerAsync(int idx)
     {
       if (_bannerSwitchInProgress) return;
 
@@ -753,16 +755,16 @@ namespace LauncherSolneRo
 
           var dur = new Duration(TimeSpan.FromMilliseconds(260));
 
-          var animIn = new System.Windows.Media.Animation.DoubleAnimation(0, 1, dur)
+          var animIn = new DoubleAnimation(0, 1, dur)
           {
-            EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut },
-            FillBehavior = System.Windows.Media.Animation.FillBehavior.HoldEnd
+            EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },
+            FillBehavior = FillBehavior.HoldEnd
           };
 
-          var animOut = new System.Windows.Media.Animation.DoubleAnimation(1, 0, dur)
+          var animOut = new DoubleAnimation(1, 0, dur)
           {
-            EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut },
-            FillBehavior = System.Windows.Media.Animation.FillBehavior.HoldEnd
+            EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut },
+            FillBehavior = FillBehavior.HoldEnd
           };
 
           animIn.Completed += (_, __) =>
@@ -795,7 +797,7 @@ namespace LauncherSolneRo
       }
     }
 
-    private async System.Threading.Tasks.Task<BitmapSource?> GetBannerBitmapAsync(string imageUrl)
+    private async Task<BitmapSource?> GetBannerBitmapAsync(string imageUrl)
     {
       if (string.IsNullOrWhiteSpace(imageUrl))
         return null;
