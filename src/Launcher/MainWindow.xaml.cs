@@ -784,12 +784,10 @@ namespace LauncherSolneRo
         var nextItem = _banners[nextIdx];
         if (!string.IsNullOrWhiteSpace(nextItem.ImageUrl))
           _ = GetBannerBitmapAsync(nextItem.ImageUrl);
-        return;
       }
       catch
       {
         // ignore
-        return;
       }
       finally
       {
